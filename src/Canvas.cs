@@ -13,7 +13,7 @@ namespace WebTracker
 	{
 		private System.ComponentModel.Container components = null;
 
-		private ShapeCollection shapes = new ShapeCollection();
+		private ShapeCollection shapes;
 
 		#region Fields shadowed by properties exposed publicly
 		private Size handleSize;
@@ -61,6 +61,8 @@ namespace WebTracker
 		#region Constructor & Destructor
 		public Canvas()
 		{
+			shapes = new ShapeCollection( this );
+
 			// This call is required by the Windows.Forms Designer.
 			InitializeComponent();
 		}
@@ -302,6 +304,18 @@ namespace WebTracker
 		#endregion
 
 		#region Base Class Event Overrides
+
+		protected override void OnMouseDown(MouseEventArgs e)
+		{
+			if( DesignMode ) return;
+			if( !Enabled ) return;
+
+			// The press point in canvas coordinates, converted as OnMouseMove converts them. The
+			// mouse stays captured until OnMouseUp releases it.
+			mouseDownPoint = new Point( e.X - AutoScrollPosition.X, e.Y - AutoScrollPosition.Y );
+			Capture = true;
+			base.OnMouseDown( e );
+		}
 
 		protected override void OnMouseMove(MouseEventArgs e)
 		{

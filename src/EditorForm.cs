@@ -2,8 +2,133 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
+using System.Threading;
 
 namespace WebTracker {
+	public class EditorForm : System.Windows.Forms.Form {
+		private System.Windows.Forms.Panel urlPanel;
+		private System.Windows.Forms.Label urlLabel;
+		private System.Windows.Forms.TextBox urlTextBox;
+		private System.Windows.Forms.Button grabButton;
+		private WebTracker.Canvas pageCanvas;
+		private System.ComponentModel.Container components = null;
+
+		private WebPageNotification notification = new WebPageNotification();
+		private GenericProgressForm progressForm;
+
+		public EditorForm() { InitializeComponent();
+		}
+		protected override void Dispose( bool disposing ) {
+			if( disposing ) {
+				if(components != null) components.Dispose();
+			}
+			base.Dispose( disposing );
+		}
+
+		#region Windows Form Designer generated code
+		private void InitializeComponent() {
+			this.urlPanel = new System.Windows.Forms.Panel();
+			this.urlLabel = new System.Windows.Forms.Label();
+			this.urlTextBox = new System.Windows.Forms.TextBox();
+			this.grabButton = new System.Windows.Forms.Button();
+			this.pageCanvas = new WebTracker.Canvas();
+			this.urlPanel.SuspendLayout();
+			this.SuspendLayout();
+			// 
+			// urlPanel
+			// 
+			this.urlPanel.Controls.AddRange(new System.Windows.Forms.Control[] {
+																				   this.grabButton,
+																				   this.urlTextBox,
+																				   this.urlLabel});
+			this.urlPanel.Dock = System.Windows.Forms.DockStyle.Top;
+			this.urlPanel.Name = "urlPanel";
+			this.urlPanel.Size = new System.Drawing.Size(800, 32);
+			this.urlPanel.TabIndex = 0;
+			// 
+			// urlLabel
+			// 
+			this.urlLabel.Location = new System.Drawing.Point(8, 8);
+			this.urlLabel.Name = "urlLabel";
+			this.urlLabel.Size = new System.Drawing.Size(32, 16);
+			this.urlLabel.TabIndex = 0;
+			this.urlLabel.Text = "URL:";
+			// 
+			// urlTextBox
+			// 
+			this.urlTextBox.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+				| System.Windows.Forms.AnchorStyles.Right)));
+			this.urlTextBox.Location = new System.Drawing.Point(40, 6);
+			this.urlTextBox.Name = "urlTextBox";
+			this.urlTextBox.Size = new System.Drawing.Size(672, 20);
+			this.urlTextBox.TabIndex = 1;
+			this.urlTextBox.Text = "";
+			// 
+			// grabButton
+			// 
+			this.grabButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.grabButton.Location = new System.Drawing.Point(720, 4);
+			this.grabButton.Name = "grabButton";
+			this.grabButton.TabIndex = 2;
+			this.grabButton.Text = "Grab";
+			this.grabButton.Click += new System.EventHandler(this.grabButton_Click);
+			// 
+			// pageCanvas
+			// 
+			this.pageCanvas.Dock = System.Windows.Forms.DockStyle.Fill;
+			this.pageCanvas.Name = "pageCanvas";
+			this.pageCanvas.TabIndex = 1;
+			// 
+			// EditorForm
+			// 
+			this.AcceptButton = this.grabButton;
+			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
+			this.ClientSize = new System.Drawing.Size(800, 600);
+			this.Controls.AddRange(new System.Windows.Forms.Control[] {
+																		  this.pageCanvas,
+																		  this.urlPanel});
+			this.Name = "EditorForm";
+			this.Text = "Web Tracker";
+			this.urlPanel.ResumeLayout(false);
+			this.ResumeLayout(false);
+
+		}
+		#endregion
+
+		private void grabButton_Click(object sender, System.EventArgs e) {
+			notification.Url = urlTextBox.Text;
+			UpdateNotification();
+		}
+
+		/// <summary>
+		/// Runs notification.Update on a background thread while GenericProgressForm shows; the
+		/// disabled canvas draws grey until the new page is in.
+		/// </summary>
+		private void UpdateNotification() {
+			pageCanvas.Enabled = false;
+			progressForm = new GenericProgressForm();
+			new Thread(new ThreadStart(this.update_Run)).Start();
+			progressForm.ShowDialog(this);
+			progressForm.Dispose();
+			pageCanvas.Image = notification.Image;
+			pageCanvas.Enabled = true;
+			Text = notification.Title;
+		}
+
+		private void update_Run() {
+			try {
+				notification.Update();
+			}
+			finally {
+				BeginInvoke(new EventHandler(this.update_Done));
+			}
+		}
+
+		private void update_Done(object sender, System.EventArgs e) {
+			progressForm.Close();
+		}
+	}
+
 	public class GenericProgressForm : System.Windows.Forms.Form {
 		private System.Windows.Forms.Label label1;
 		private System.Windows.Forms.ProgressBar progressBar1;

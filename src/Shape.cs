@@ -59,6 +59,10 @@ namespace WebTracker {
 
 		public Rectangle Rectangle {
 			get { return rectangle; }
+			set { 
+				rectangle = value; Refresh();
+				if (canvas != null) canvas.NotifyShapeBoundsChanged (eventArgs);
+			}
 		}
 
 		public string Text {
@@ -248,6 +252,17 @@ namespace WebTracker {
 		}
 		
 
+		public Shape () {
+			eventArgs = new ShapeEventArgs (this);
+			text = String.Empty;
+			font = DefaultFont;
+			fillColor = Color.Transparent;
+			foreColor = Color.Black;
+			backColor = Color.White;
+			visible = true;
+			enabled = true;
+		}
+
 		// Inherit visual attributes from the canvas
 		public Shape (Canvas canvas): this() {
 			BackColor = canvas.BackColor;
@@ -336,6 +351,52 @@ namespace WebTracker {
 			handles[6] = HandleAround (new Point (r.X , bottom), s);
 			handles[7] = HandleAround (new Point (r.X , cy), s);
 			return handles;
+		}
+
+		public void BeginDrag (Point p, HitTestCode ht) {
+			dragR = rectangle;
+			dragP = p;
+			dragHt = ht;
+		}
+
+		/// <summary>
+		/// Move shifts the shape by how far the point went since BeginDrag. A Size code puts the
+		/// named edges at the point, within MinimumSize and MaximumSize where those are not zero.
+		/// </summary>
+		public void Drag (Point q) {
+			if (dragHt == HitTestCode.None) return;
+			Rectangle r = dragR;
+			if (dragHt == HitTestCode.Move) {
+				if (!movable) return;
+				r.Offset (q.X - dragP.X, q.Y - dragP.Y);
+			}
+			else {
+				if (!resizable) return;
+				int left = r.Left, top = r.Top, right = r.Right, bottom = r.Bottom;
+				if (dragHt == HitTestCode.SizeNW || dragHt == HitTestCode.SizeW || dragHt == HitTestCode.SizeSW)
+					left = Edge (q.X, right, minimumSize.Width, maximumSize.Width, -1);
+				if (dragHt == HitTestCode.SizeNE || dragHt == HitTestCode.SizeE || dragHt == HitTestCode.SizeSE)
+					right = Edge (q.X, left, minimumSize.Width, maximumSize.Width, 1);
+				if (dragHt == HitTestCode.SizeNW || dragHt == HitTestCode.SizeN || dragHt == HitTestCode.SizeNE)
+					top = Edge (q.Y, bottom, minimumSize.Height, maximumSize.Height, -1);
+				if (dragHt == HitTestCode.SizeSW || dragHt == HitTestCode.SizeS || dragHt == HitTestCode.SizeSE)
+					bottom = Edge (q.Y, top, minimumSize.Height, maximumSize.Height, 1);
+				r = RectangleFromPoints (new Point (left, top), new Point (right, bottom));
+			}
+			Rectangle = r;
+		}
+
+		/// <summary>
+		/// Keeps a dragged edge within min and max of the edge that stays; side tells which side
+		/// of it the dragged edge is on when the two meet. Min 10 holds edge 95 at 90 from 100.
+		/// </summary>
+		static int Edge (int edge, int other, int min, int max, int side) {
+			int size = Math.Abs (edge - other);
+			if (min > 0 && size < min) size = min;
+			if (max > 0 && size > max) size = max;
+			int d = edge - other;
+			if (d == 0) d = side;
+			return d < 0 ? other - size : other + size;
 		}
 
 		public void EndDrag () {

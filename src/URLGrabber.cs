@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Drawing.Imaging;
 using Collabrary;
-using GroupLab.Networking;
 
 namespace WebTracker
 {
@@ -29,7 +28,7 @@ namespace WebTracker
 				try
 				{
 					photo.SetSize(bitmapData.Width,bitmapData.Height);
-					photo.PasteBitmapData((int)bitmapData.Scan0,bitmapData.Width,bitmapData.Height,bitmapData.Stride);
+					photo.PasteBitmapData((long)bitmapData.Scan0,bitmapData.Width,bitmapData.Height,bitmapData.Stride);
 				}
 				finally
 				{

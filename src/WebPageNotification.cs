@@ -112,6 +112,56 @@ namespace WebTracker
 		[XmlIgnore]
 		public Point Offset;
         public LandmarkRegion() {}
+		/// <summary>
+		/// Finds where the landmark's pixels in the previous capture stand in the current one, at
+		/// every vertical position and up to 32 px sideways. The exact match nearest to no move
+		/// wins, else the best PSNR; Offset is that move and Source follows it.
+		/// </summary>
+		public void Update(Photo previous, Photo current)
+		{
+			Photo landmark = (Photo)previous.Copy(Source.X,Source.Y,Source.Width,Source.Height,PhotoCopyStyle.Default);
+			try
+			{
+				Point best = Point.Empty;
+				double bestPSNR = Match(landmark,current,Source.Location);
+				long bestDistance = Double.IsInfinity(bestPSNR) ? 0 : Int64.MaxValue;
+				for(int y = 0; bestDistance > 0 && y <= current.Height - Source.Height;y++)
+				{
+					for(int x = Math.Max(0,Source.X - 32); x <= Math.Min(current.Width - Source.Width,Source.X + 32);x++)
+					{
+						Point move = new Point(x - Source.X,y - Source.Y);
+						double psnr = Match(landmark,current,new Point(x,y));
+						long distance = (long)move.X * move.X + (long)move.Y * move.Y;
+						if(Double.IsInfinity(psnr) ? distance < bestDistance : (bestDistance == Int64.MaxValue && psnr > bestPSNR))
+						{
+							best = move;
+							bestPSNR = psnr;
+							if(Double.IsInfinity(psnr))
+								bestDistance = distance;
+						}
+					}
+				}
+				Offset = best;
+				Source.Offset(Offset);
+			}
+			finally
+			{
+				Marshal.ReleaseComObject(landmark);
+			}
+		}
+		static double Match(Photo landmark, Photo current, Point at)
+		{
+			Photo p = (Photo)current.Copy(at.X,at.Y,landmark.Width,landmark.Height,PhotoCopyStyle.Default);
+			try
+			{
+				p.Subtract(landmark);
+				return p.PSNR;
+			}
+			finally
+			{
+				Marshal.ReleaseComObject(p);
+			}
+		}
 	}
 
 	[Serializable()]
@@ -421,7 +471,7 @@ namespace WebTracker
 					// source row lands at the bottom.
 					int line = (p.Width * 3 + 3) >> 2 << 2;
 					for(int i = 0; i < d.Height;i++)
-						MoveMemory(new IntPtr((int)dp + (p.Height-1-i) * line),new IntPtr((int)d.Scan0 + (i * d.Stride)), line);
+						MoveMemory(new IntPtr((long)dp + (p.Height-1-i) * line),new IntPtr((long)d.Scan0 + (i * d.Stride)), line);
 				}
 				finally
 				{
