@@ -755,6 +755,14 @@ namespace WebTracker
 			} 
 		}
 
+		protected override void WndProc( ref Message m )
+		{
+			// OnMouseUp shows the context menu when a right click hits a shape, so the one that
+			// WM_CONTEXTMENU (0x7B) would show again after it is left out.
+			if( m.Msg == 0x7B ) return;
+			base.WndProc( ref m );
+		}
+
 		protected override bool IsInputKey( Keys keyData )
 		{
 			// Arrow keys are delivered as key input instead of moving focus to another control.
@@ -870,11 +878,10 @@ namespace WebTracker
 				Rectangle rect = shape.Rectangle;
 				int left = rect.Left;
 				int top = rect.Top;
-				// Since left equals rect.Left here, this only fires when the shape is at least as
-				// wide as the canvas, which then puts it at 0. Example: width 400, shape at 50
-				// with width 400 gives Right 450 >= 450, so left = max(0, -1) = 0.
-				if( rect.Right >= left + size.Width ) left = Math.Max( 0, size.Width - rect.Width - 1 );
-				if( rect.Bottom >= top + size.Height ) top = Math.Max( 0, size.Height - rect.Height - 1 );
+				// A shape that runs past the right or bottom edge is pulled back inside. Example:
+				// width 400, shape at 380 with width 40 gives Right 420 >= 400, so left = 359.
+				if( rect.Right >= size.Width ) left = Math.Max( 0, size.Width - rect.Width - 1 );
+				if( rect.Bottom >= size.Height ) top = Math.Max( 0, size.Height - rect.Height - 1 );
 				if( left != rect.Left || top != rect.Top ) shape.Rectangle = new Rectangle( left, top, rect.Width, rect.Height );
 			}
 

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Threading;
+using System.Collections;
 
 namespace WebTracker {
 	public class EditorForm : System.Windows.Forms.Form {
@@ -11,10 +12,27 @@ namespace WebTracker {
 		private System.Windows.Forms.TextBox urlTextBox;
 		private System.Windows.Forms.Button grabButton;
 		private WebTracker.Canvas pageCanvas;
+		private System.Windows.Forms.MainMenu mainMenu1;
+		private System.Windows.Forms.MenuItem regionsMenuItem;
+		private System.Windows.Forms.MenuItem newCopyRegionMenuItem;
+		private System.Windows.Forms.MenuItem newChangeRegionMenuItem;
+		private System.Windows.Forms.MenuItem newLandmarkRegionMenuItem;
+		private System.Windows.Forms.MenuItem menuItem5;
+		private System.Windows.Forms.MenuItem selectAllMenuItem;
+		private System.Windows.Forms.ContextMenu canvasContextMenu;
+		private System.Windows.Forms.MenuItem deleteMenuItem;
+		private System.Windows.Forms.MenuItem bringToFrontMenuItem;
+		private System.Windows.Forms.MenuItem sendToBackMenuItem;
+		private System.Windows.Forms.Panel regionPanel;
+		private System.Windows.Forms.Label landmarkLabel;
+		private System.Windows.Forms.ComboBox landmarkComboBox;
+		private System.Windows.Forms.Label thresholdLabel;
+		private System.Windows.Forms.NumericUpDown thresholdUpDown;
 		private System.ComponentModel.Container components = null;
 
 		private WebPageNotification notification = new WebPageNotification();
 		private GenericProgressForm progressForm;
+		private Type newRegionType;
 
 		public EditorForm() { InitializeComponent();
 		}
@@ -32,8 +50,151 @@ namespace WebTracker {
 			this.urlTextBox = new System.Windows.Forms.TextBox();
 			this.grabButton = new System.Windows.Forms.Button();
 			this.pageCanvas = new WebTracker.Canvas();
+			this.mainMenu1 = new System.Windows.Forms.MainMenu();
+			this.regionsMenuItem = new System.Windows.Forms.MenuItem();
+			this.newCopyRegionMenuItem = new System.Windows.Forms.MenuItem();
+			this.newChangeRegionMenuItem = new System.Windows.Forms.MenuItem();
+			this.newLandmarkRegionMenuItem = new System.Windows.Forms.MenuItem();
+			this.menuItem5 = new System.Windows.Forms.MenuItem();
+			this.selectAllMenuItem = new System.Windows.Forms.MenuItem();
+			this.canvasContextMenu = new System.Windows.Forms.ContextMenu();
+			this.deleteMenuItem = new System.Windows.Forms.MenuItem();
+			this.bringToFrontMenuItem = new System.Windows.Forms.MenuItem();
+			this.sendToBackMenuItem = new System.Windows.Forms.MenuItem();
+			this.regionPanel = new System.Windows.Forms.Panel();
+			this.landmarkLabel = new System.Windows.Forms.Label();
+			this.landmarkComboBox = new System.Windows.Forms.ComboBox();
+			this.thresholdLabel = new System.Windows.Forms.Label();
+			this.thresholdUpDown = new System.Windows.Forms.NumericUpDown();
+			((System.ComponentModel.ISupportInitialize)(this.thresholdUpDown)).BeginInit();
 			this.urlPanel.SuspendLayout();
+			this.regionPanel.SuspendLayout();
 			this.SuspendLayout();
+			// 
+			// mainMenu1
+			// 
+			this.mainMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.regionsMenuItem});
+			// 
+			// regionsMenuItem
+			// 
+			this.regionsMenuItem.Index = 0;
+			this.regionsMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																							this.newCopyRegionMenuItem,
+																							this.newChangeRegionMenuItem,
+																							this.newLandmarkRegionMenuItem,
+																							this.menuItem5,
+																							this.selectAllMenuItem});
+			this.regionsMenuItem.Text = "Regions";
+			// 
+			// newCopyRegionMenuItem
+			// 
+			this.newCopyRegionMenuItem.Index = 0;
+			this.newCopyRegionMenuItem.Text = "New Copy Region";
+			this.newCopyRegionMenuItem.Click += new System.EventHandler(this.newRegionMenuItem_Click);
+			// 
+			// newChangeRegionMenuItem
+			// 
+			this.newChangeRegionMenuItem.Index = 1;
+			this.newChangeRegionMenuItem.Text = "New Change Region";
+			this.newChangeRegionMenuItem.Click += new System.EventHandler(this.newRegionMenuItem_Click);
+			// 
+			// newLandmarkRegionMenuItem
+			// 
+			this.newLandmarkRegionMenuItem.Index = 2;
+			this.newLandmarkRegionMenuItem.Text = "New Landmark Region";
+			this.newLandmarkRegionMenuItem.Click += new System.EventHandler(this.newRegionMenuItem_Click);
+			// 
+			// menuItem5
+			// 
+			this.menuItem5.Index = 3;
+			this.menuItem5.Text = "-";
+			// 
+			// selectAllMenuItem
+			// 
+			this.selectAllMenuItem.Index = 4;
+			this.selectAllMenuItem.Text = "Select All";
+			this.selectAllMenuItem.Click += new System.EventHandler(this.selectAllMenuItem_Click);
+			// 
+			// canvasContextMenu
+			// 
+			this.canvasContextMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																							  this.deleteMenuItem,
+																							  this.bringToFrontMenuItem,
+																							  this.sendToBackMenuItem});
+			// 
+			// deleteMenuItem
+			// 
+			this.deleteMenuItem.Index = 0;
+			this.deleteMenuItem.Text = "Delete";
+			this.deleteMenuItem.Click += new System.EventHandler(this.deleteMenuItem_Click);
+			// 
+			// bringToFrontMenuItem
+			// 
+			this.bringToFrontMenuItem.Index = 1;
+			this.bringToFrontMenuItem.Text = "Bring to Front";
+			this.bringToFrontMenuItem.Click += new System.EventHandler(this.bringToFrontMenuItem_Click);
+			// 
+			// sendToBackMenuItem
+			// 
+			this.sendToBackMenuItem.Index = 2;
+			this.sendToBackMenuItem.Text = "Send to Back";
+			this.sendToBackMenuItem.Click += new System.EventHandler(this.sendToBackMenuItem_Click);
+			// 
+			// regionPanel
+			// 
+			this.regionPanel.Controls.AddRange(new System.Windows.Forms.Control[] {
+																					  this.thresholdUpDown,
+																					  this.thresholdLabel,
+																					  this.landmarkComboBox,
+																					  this.landmarkLabel});
+			this.regionPanel.Dock = System.Windows.Forms.DockStyle.Top;
+			this.regionPanel.Name = "regionPanel";
+			this.regionPanel.Size = new System.Drawing.Size(800, 32);
+			this.regionPanel.TabIndex = 2;
+			// 
+			// landmarkLabel
+			// 
+			this.landmarkLabel.Location = new System.Drawing.Point(8, 8);
+			this.landmarkLabel.Name = "landmarkLabel";
+			this.landmarkLabel.Size = new System.Drawing.Size(64, 16);
+			this.landmarkLabel.TabIndex = 0;
+			this.landmarkLabel.Text = "Landmark:";
+			this.landmarkLabel.Visible = false;
+			// 
+			// landmarkComboBox
+			// 
+			this.landmarkComboBox.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+			this.landmarkComboBox.Location = new System.Drawing.Point(72, 5);
+			this.landmarkComboBox.Name = "landmarkComboBox";
+			this.landmarkComboBox.Size = new System.Drawing.Size(160, 21);
+			this.landmarkComboBox.TabIndex = 1;
+			this.landmarkComboBox.Visible = false;
+			this.landmarkComboBox.SelectedIndexChanged += new System.EventHandler(this.landmarkComboBox_SelectedIndexChanged);
+			// 
+			// thresholdLabel
+			// 
+			this.thresholdLabel.Location = new System.Drawing.Point(248, 8);
+			this.thresholdLabel.Name = "thresholdLabel";
+			this.thresholdLabel.Size = new System.Drawing.Size(96, 16);
+			this.thresholdLabel.TabIndex = 2;
+			this.thresholdLabel.Text = "Threshold (dB):";
+			this.thresholdLabel.Visible = false;
+			// 
+			// thresholdUpDown
+			// 
+			this.thresholdUpDown.DecimalPlaces = 1;
+			this.thresholdUpDown.Location = new System.Drawing.Point(344, 5);
+			this.thresholdUpDown.Maximum = new System.Decimal(new int[] {
+																			200,
+																			0,
+																			0,
+																			0});
+			this.thresholdUpDown.Name = "thresholdUpDown";
+			this.thresholdUpDown.Size = new System.Drawing.Size(64, 20);
+			this.thresholdUpDown.TabIndex = 3;
+			this.thresholdUpDown.Visible = false;
+			this.thresholdUpDown.ValueChanged += new System.EventHandler(this.thresholdUpDown_ValueChanged);
 			// 
 			// urlPanel
 			// 
@@ -75,9 +236,22 @@ namespace WebTracker {
 			// 
 			// pageCanvas
 			// 
+			this.pageCanvas.BorderStyle = System.Drawing.Drawing2D.HatchStyle.Percent50;
+			this.pageCanvas.BorderThickness = 2;
+			this.pageCanvas.ContextMenu = this.canvasContextMenu;
 			this.pageCanvas.Dock = System.Windows.Forms.DockStyle.Fill;
+			this.pageCanvas.HandleSize = new System.Drawing.Size(7, 7);
+			this.pageCanvas.HandleVisibility = WebTracker.HandleVisibility.WhenSelected;
+			this.pageCanvas.MinimumSize = new System.Drawing.Size(8, 8);
+			this.pageCanvas.Movable = true;
 			this.pageCanvas.Name = "pageCanvas";
+			this.pageCanvas.Resizable = true;
 			this.pageCanvas.TabIndex = 1;
+			this.pageCanvas.TextPlacement = System.Drawing.ContentAlignment.TopLeft;
+			this.pageCanvas.TextVisible = true;
+			this.pageCanvas.BeginDrawing += new WebTracker.ShapeEventHandler(this.pageCanvas_BeginDrawing);
+			this.pageCanvas.ShapeBoundsChanged += new WebTracker.ShapeEventHandler(this.pageCanvas_ShapeBoundsChanged);
+			this.pageCanvas.SelectionChanged += new WebTracker.ShapeEventHandler(this.pageCanvas_SelectionChanged);
 			// 
 			// EditorForm
 			// 
@@ -86,10 +260,14 @@ namespace WebTracker {
 			this.ClientSize = new System.Drawing.Size(800, 600);
 			this.Controls.AddRange(new System.Windows.Forms.Control[] {
 																		  this.pageCanvas,
+																		  this.regionPanel,
 																		  this.urlPanel});
+			this.Menu = this.mainMenu1;
 			this.Name = "EditorForm";
 			this.Text = "Web Tracker";
+			((System.ComponentModel.ISupportInitialize)(this.thresholdUpDown)).EndInit();
 			this.urlPanel.ResumeLayout(false);
+			this.regionPanel.ResumeLayout(false);
 			this.ResumeLayout(false);
 
 		}
@@ -126,6 +304,108 @@ namespace WebTracker {
 
 		private void update_Done(object sender, System.EventArgs e) {
 			progressForm.Close();
+		}
+
+		/// <summary>
+		/// The canvas draws only while nothing is selected; BeginDrawing then makes the region.
+		/// </summary>
+		private void newRegionMenuItem_Click(object sender, System.EventArgs e) {
+			if (sender == newCopyRegionMenuItem) newRegionType = typeof(CopyRegion);
+			else if (sender == newChangeRegionMenuItem) newRegionType = typeof(ChangeRegion);
+			else newRegionType = typeof(LandmarkRegion);
+			pageCanvas.UnselectAll();
+			pageCanvas.DrawMode = true;
+		}
+
+		private void selectAllMenuItem_Click(object sender, System.EventArgs e) {
+			pageCanvas.SelectAll();
+		}
+
+		private void pageCanvas_BeginDrawing(object sender, WebTracker.ShapeEventArgs e) {
+			e.Shape = NewShape(pageCanvas, notification.NewRegion(newRegionType));
+		}
+
+		/// <summary>
+		/// A shape for the region, its name on a label in the colour of the region's type.
+		/// </summary>
+		private Shape NewShape(Canvas canvas, RegionBase region) {
+			Shape s = new Shape(canvas);
+			s.Tag = region;
+			s.Text = region.Text;
+			s.ForeColor = region is CopyRegion ? Color.Blue : region is ChangeRegion ? Color.Red : Color.Green;
+			return s;
+		}
+
+		private void pageCanvas_ShapeBoundsChanged(object sender, WebTracker.ShapeEventArgs e) {
+			((RegionBase)e.Shape.Tag).Source = e.Shape.Rectangle;
+		}
+
+		private ArrayList SelectedShapes() {
+			ArrayList a = new ArrayList();
+			foreach (Shape s in pageCanvas.Shapes)
+				if (s.Selected) a.Add(s);
+			return a;
+		}
+
+		private RegionBase SelectedRegion() {
+			ArrayList a = SelectedShapes();
+			return a.Count == 0 ? null : (RegionBase)((Shape)a[0]).Tag;
+		}
+
+		private void deleteMenuItem_Click(object sender, System.EventArgs e) {
+			foreach (Shape s in SelectedShapes()) {
+				s.Selected = false;
+				notification.Remove((RegionBase)s.Tag);
+				pageCanvas.Shapes.Remove(s);
+			}
+		}
+
+		/// <summary>
+		/// Goes from the back, so the selected shapes keep their order among themselves.
+		/// </summary>
+		private void bringToFrontMenuItem_Click(object sender, System.EventArgs e) {
+			ArrayList a = SelectedShapes();
+			for (int i = a.Count - 1; i >= 0; i--) {
+				Shape s = (Shape)a[i];
+				notification.BringToFront((RegionBase)s.Tag);
+				s.BringToFront();
+			}
+		}
+
+		private void sendToBackMenuItem_Click(object sender, System.EventArgs e) {
+			foreach (Shape s in SelectedShapes()) {
+				notification.SendToBack((RegionBase)s.Tag);
+				s.SendToBack();
+			}
+		}
+
+		/// <summary>
+		/// Shows the landmark choice for copy and change regions and the threshold for change regions.
+		/// </summary>
+		private void pageCanvas_SelectionChanged(object sender, WebTracker.ShapeEventArgs e) {
+			RegionBase region = SelectedRegion();
+			landmarkLabel.Visible = landmarkComboBox.Visible = region is LandmarkRelativeRegionBase;
+			thresholdLabel.Visible = thresholdUpDown.Visible = region is ChangeRegion;
+			if (region is LandmarkRelativeRegionBase) {
+				landmarkComboBox.Items.Clear();
+				landmarkComboBox.Items.Add("(none)");
+				foreach (LandmarkRegion l in notification.LandmarkRegions)
+					landmarkComboBox.Items.Add(l.Text);
+				landmarkComboBox.SelectedItem = ((LandmarkRelativeRegionBase)region).SafeLandmarkName;
+			}
+			if (region is ChangeRegion)
+				thresholdUpDown.Value = (decimal)((ChangeRegion)region).Threshold;
+		}
+
+		private void landmarkComboBox_SelectedIndexChanged(object sender, System.EventArgs e) {
+			LandmarkRelativeRegionBase region = SelectedRegion() as LandmarkRelativeRegionBase;
+			if (region != null && landmarkComboBox.SelectedIndex >= 0)
+				region.LandmarkName = landmarkComboBox.SelectedIndex == 0 ? null : (string)landmarkComboBox.SelectedItem;
+		}
+
+		private void thresholdUpDown_ValueChanged(object sender, System.EventArgs e) {
+			ChangeRegion region = SelectedRegion() as ChangeRegion;
+			if (region != null) region.Threshold = (double)thresholdUpDown.Value;
 		}
 	}
 

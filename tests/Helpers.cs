@@ -38,6 +38,39 @@ namespace WebTracker.Tests
 			Field<Button>(editor, "grabButton").PerformClick();
 		}
 
+		/// <summary>
+		/// Calls one of the canvas's own mouse handlers with the left button, at canvas coordinates.
+		/// </summary>
+		public static void Mouse(Canvas canvas, string handler, int x, int y)
+		{
+			typeof(Canvas).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(canvas, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+		}
+
+		public static void Drag(Canvas canvas, Point from, Point to)
+		{
+			Mouse(canvas, "OnMouseDown", from.X, from.Y);
+			Mouse(canvas, "OnMouseMove", to.X, to.Y);
+			Mouse(canvas, "OnMouseUp", to.X, to.Y);
+		}
+
+		public static void Click(Canvas canvas, Point at)
+		{
+			Mouse(canvas, "OnMouseDown", at.X, at.Y);
+			Mouse(canvas, "OnMouseUp", at.X, at.Y);
+		}
+
+		/// <summary>
+		/// Picks a Regions menu item and drags the region out on the page canvas.
+		/// </summary>
+		public static RegionBase Draw(EditorForm editor, string menuItem, Rectangle r)
+		{
+			Canvas canvas = Field<Canvas>(editor, "pageCanvas");
+			Field<MenuItem>(editor, menuItem).PerformClick();
+			Drag(canvas, r.Location, new Point(r.Right, r.Bottom));
+			return (RegionBase)canvas.Shapes[0].Tag;
+		}
+
 		public static bool HasDarkPixel(Bitmap b, Rectangle r)
 		{
 			for(int y = r.Top; y < r.Bottom; y++)
