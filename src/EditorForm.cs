@@ -23,6 +23,12 @@ namespace WebTracker {
 		private System.Windows.Forms.MenuItem deleteMenuItem;
 		private System.Windows.Forms.MenuItem bringToFrontMenuItem;
 		private System.Windows.Forms.MenuItem sendToBackMenuItem;
+		private System.Windows.Forms.MenuItem menuItem9;
+		private System.Windows.Forms.MenuItem showDifferenceMenuItem;
+		private System.Windows.Forms.MenuItem notificationMenuItem;
+		private System.Windows.Forms.MenuItem fullPageThumbnailMenuItem;
+		private System.Windows.Forms.MenuItem previewMenuItem;
+		private WebTracker.Canvas thumbnailCanvas;
 		private System.Windows.Forms.Panel regionPanel;
 		private System.Windows.Forms.Label landmarkLabel;
 		private System.Windows.Forms.ComboBox landmarkComboBox;
@@ -61,6 +67,12 @@ namespace WebTracker {
 			this.deleteMenuItem = new System.Windows.Forms.MenuItem();
 			this.bringToFrontMenuItem = new System.Windows.Forms.MenuItem();
 			this.sendToBackMenuItem = new System.Windows.Forms.MenuItem();
+			this.menuItem9 = new System.Windows.Forms.MenuItem();
+			this.showDifferenceMenuItem = new System.Windows.Forms.MenuItem();
+			this.notificationMenuItem = new System.Windows.Forms.MenuItem();
+			this.fullPageThumbnailMenuItem = new System.Windows.Forms.MenuItem();
+			this.previewMenuItem = new System.Windows.Forms.MenuItem();
+			this.thumbnailCanvas = new WebTracker.Canvas();
 			this.regionPanel = new System.Windows.Forms.Panel();
 			this.landmarkLabel = new System.Windows.Forms.Label();
 			this.landmarkComboBox = new System.Windows.Forms.ComboBox();
@@ -74,7 +86,8 @@ namespace WebTracker {
 			// mainMenu1
 			// 
 			this.mainMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					  this.regionsMenuItem});
+																					  this.regionsMenuItem,
+																					  this.notificationMenuItem});
 			// 
 			// regionsMenuItem
 			// 
@@ -121,7 +134,9 @@ namespace WebTracker {
 			this.canvasContextMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																							  this.deleteMenuItem,
 																							  this.bringToFrontMenuItem,
-																							  this.sendToBackMenuItem});
+																							  this.sendToBackMenuItem,
+																							  this.menuItem9,
+																							  this.showDifferenceMenuItem});
 			// 
 			// deleteMenuItem
 			// 
@@ -140,6 +155,55 @@ namespace WebTracker {
 			this.sendToBackMenuItem.Index = 2;
 			this.sendToBackMenuItem.Text = "Send to Back";
 			this.sendToBackMenuItem.Click += new System.EventHandler(this.sendToBackMenuItem_Click);
+			// 
+			// menuItem9
+			// 
+			this.menuItem9.Index = 3;
+			this.menuItem9.Text = "-";
+			// 
+			// showDifferenceMenuItem
+			// 
+			this.showDifferenceMenuItem.Index = 4;
+			this.showDifferenceMenuItem.Text = "Show Difference";
+			this.showDifferenceMenuItem.Click += new System.EventHandler(this.showDifferenceMenuItem_Click);
+			// 
+			// notificationMenuItem
+			// 
+			this.notificationMenuItem.Index = 1;
+			this.notificationMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																								 this.fullPageThumbnailMenuItem,
+																								 this.previewMenuItem});
+			this.notificationMenuItem.Text = "Notification";
+			// 
+			// fullPageThumbnailMenuItem
+			// 
+			this.fullPageThumbnailMenuItem.Index = 0;
+			this.fullPageThumbnailMenuItem.Text = "Full Page Thumbnail";
+			this.fullPageThumbnailMenuItem.Click += new System.EventHandler(this.fullPageThumbnailMenuItem_Click);
+			// 
+			// previewMenuItem
+			// 
+			this.previewMenuItem.Enabled = false;
+			this.previewMenuItem.Index = 1;
+			this.previewMenuItem.Text = "Preview...";
+			this.previewMenuItem.Click += new System.EventHandler(this.previewMenuItem_Click);
+			// 
+			// thumbnailCanvas
+			// 
+			this.thumbnailCanvas.BackColor = System.Drawing.Color.Gainsboro;
+			this.thumbnailCanvas.BorderStyle = System.Drawing.Drawing2D.HatchStyle.Percent50;
+			this.thumbnailCanvas.BorderThickness = 2;
+			this.thumbnailCanvas.Dock = System.Windows.Forms.DockStyle.Right;
+			this.thumbnailCanvas.HandleSize = new System.Drawing.Size(7, 7);
+			this.thumbnailCanvas.HandleVisibility = WebTracker.HandleVisibility.WhenSelected;
+			this.thumbnailCanvas.Location = new System.Drawing.Point(480, 64);
+			this.thumbnailCanvas.MinimumSize = new System.Drawing.Size(8, 8);
+			this.thumbnailCanvas.Movable = true;
+			this.thumbnailCanvas.Name = "thumbnailCanvas";
+			this.thumbnailCanvas.Resizable = true;
+			this.thumbnailCanvas.Size = new System.Drawing.Size(320, 536);
+			this.thumbnailCanvas.TabIndex = 3;
+			this.thumbnailCanvas.ShapeBoundsChanged += new WebTracker.ShapeEventHandler(this.thumbnailCanvas_ShapeBoundsChanged);
 			// 
 			// regionPanel
 			// 
@@ -250,6 +314,7 @@ namespace WebTracker {
 			this.pageCanvas.TextPlacement = System.Drawing.ContentAlignment.TopLeft;
 			this.pageCanvas.TextVisible = true;
 			this.pageCanvas.BeginDrawing += new WebTracker.ShapeEventHandler(this.pageCanvas_BeginDrawing);
+			this.pageCanvas.EndDragShape += new WebTracker.ShapeEventHandler(this.pageCanvas_EndDragShape);
 			this.pageCanvas.ShapeBoundsChanged += new WebTracker.ShapeEventHandler(this.pageCanvas_ShapeBoundsChanged);
 			this.pageCanvas.SelectionChanged += new WebTracker.ShapeEventHandler(this.pageCanvas_SelectionChanged);
 			// 
@@ -260,6 +325,7 @@ namespace WebTracker {
 			this.ClientSize = new System.Drawing.Size(800, 600);
 			this.Controls.AddRange(new System.Windows.Forms.Control[] {
 																		  this.pageCanvas,
+																		  this.thumbnailCanvas,
 																		  this.regionPanel,
 																		  this.urlPanel});
 			this.Menu = this.mainMenu1;
@@ -289,7 +355,10 @@ namespace WebTracker {
 			progressForm.ShowDialog(this);
 			progressForm.Dispose();
 			pageCanvas.Image = notification.Image;
+			foreach (CopyRegion r in notification.CopyRegions)
+				r.ThumbnailCanvasShape.Image = notification.Image;
 			pageCanvas.Enabled = true;
+			previewMenuItem.Enabled = true;
 			Text = notification.Title;
 		}
 
@@ -322,7 +391,34 @@ namespace WebTracker {
 		}
 
 		private void pageCanvas_BeginDrawing(object sender, WebTracker.ShapeEventArgs e) {
-			e.Shape = NewShape(pageCanvas, notification.NewRegion(newRegionType));
+			RegionBase region = notification.NewRegion(newRegionType);
+			e.Shape = NewShape(pageCanvas, region);
+			if (region is CopyRegion) AddThumbnailShape((CopyRegion)region);
+		}
+
+		/// <summary>
+		/// The shape stands at Destination and shows the page image's Source rectangle.
+		/// </summary>
+		private void AddThumbnailShape(CopyRegion region) {
+			Shape s = NewShape(thumbnailCanvas, region);
+			s.Image = notification.Image;
+			s.ImageRectangle = region.Source;
+			s.Rectangle = region.Destination;
+			region.ThumbnailCanvasShape = s;
+			thumbnailCanvas.Shapes.Add(s);
+		}
+
+		/// <summary>
+		/// A newly drawn copy region goes to the notification image's corner at its own size.
+		/// </summary>
+		private void pageCanvas_EndDragShape(object sender, WebTracker.ShapeEventArgs e) {
+			CopyRegion region = e.Shape.Tag as CopyRegion;
+			if (region != null && region.Destination.IsEmpty)
+				region.ThumbnailCanvasShape.Rectangle = new Rectangle(Point.Empty, region.Source.Size);
+		}
+
+		private void thumbnailCanvas_ShapeBoundsChanged(object sender, WebTracker.ShapeEventArgs e) {
+			((CopyRegion)e.Shape.Tag).Destination = e.Shape.Rectangle;
 		}
 
 		/// <summary>
@@ -338,6 +434,7 @@ namespace WebTracker {
 
 		private void pageCanvas_ShapeBoundsChanged(object sender, WebTracker.ShapeEventArgs e) {
 			((RegionBase)e.Shape.Tag).Source = e.Shape.Rectangle;
+			if (e.Shape.Tag is CopyRegion) ((CopyRegion)e.Shape.Tag).ThumbnailCanvasShape.ImageRectangle = e.Shape.Rectangle;
 		}
 
 		private ArrayList SelectedShapes() {
@@ -357,6 +454,7 @@ namespace WebTracker {
 				s.Selected = false;
 				notification.Remove((RegionBase)s.Tag);
 				pageCanvas.Shapes.Remove(s);
+				if (s.Tag is CopyRegion) thumbnailCanvas.Shapes.Remove(((CopyRegion)s.Tag).ThumbnailCanvasShape);
 			}
 		}
 
@@ -369,6 +467,7 @@ namespace WebTracker {
 				Shape s = (Shape)a[i];
 				notification.BringToFront((RegionBase)s.Tag);
 				s.BringToFront();
+				if (s.Tag is CopyRegion) ((CopyRegion)s.Tag).ThumbnailCanvasShape.BringToFront();
 			}
 		}
 
@@ -376,6 +475,7 @@ namespace WebTracker {
 			foreach (Shape s in SelectedShapes()) {
 				notification.SendToBack((RegionBase)s.Tag);
 				s.SendToBack();
+				if (s.Tag is CopyRegion) ((CopyRegion)s.Tag).ThumbnailCanvasShape.SendToBack();
 			}
 		}
 
@@ -406,6 +506,27 @@ namespace WebTracker {
 		private void thresholdUpDown_ValueChanged(object sender, System.EventArgs e) {
 			ChangeRegion region = SelectedRegion() as ChangeRegion;
 			if (region != null) region.Threshold = (double)thresholdUpDown.Value;
+		}
+
+		private void showDifferenceMenuItem_Click(object sender, System.EventArgs e) {
+			ChangeRegion region = SelectedRegion() as ChangeRegion;
+			if (region == null || region.DifferenceImage == null)
+				MessageBox.Show(this, "A change region shows its difference once the page has been grabbed twice.", Text);
+			else
+				ImagePreviewForm.Show(this, region.DifferenceImage);
+		}
+
+		private void fullPageThumbnailMenuItem_Click(object sender, System.EventArgs e) {
+			notification.ShowFullPageThumbnail = !notification.ShowFullPageThumbnail;
+			fullPageThumbnailMenuItem.Checked = notification.ShowFullPageThumbnail;
+		}
+
+		private void previewMenuItem_Click(object sender, System.EventArgs e) {
+			Image image = notification.ShowFullPageThumbnail ? notification.FullPageThumbnail : notification.CompositeImage;
+			if (image == null)
+				MessageBox.Show(this, "There is no copy region to preview.", Text);
+			else
+				ImagePreviewForm.Show(this, image);
 		}
 	}
 

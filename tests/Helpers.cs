@@ -71,6 +71,32 @@ namespace WebTracker.Tests
 			return (RegionBase)canvas.Shapes[0].Tag;
 		}
 
+		/// <summary>
+		/// Runs the action while a timer closes the modal window that it opens, and gives that
+		/// window's title.
+		/// </summary>
+		public static string Modal(Form owner, MethodInvoker action)
+		{
+			string title = null;
+			using(Timer timer = new Timer())
+			{
+				timer.Interval = 300;
+				timer.Tick += delegate
+				{
+					foreach(Form f in Application.OpenForms)
+						if(f != owner && f.Visible)
+						{
+							title = f.Text;
+							f.Close();
+							return;
+						}
+				};
+				timer.Start();
+				action();
+			}
+			return title;
+		}
+
 		public static bool HasDarkPixel(Bitmap b, Rectangle r)
 		{
 			for(int y = r.Top; y < r.Bottom; y++)
