@@ -13,6 +13,13 @@ namespace WebTracker {
 		private System.Windows.Forms.Button grabButton;
 		private WebTracker.Canvas pageCanvas;
 		private System.Windows.Forms.MainMenu mainMenu1;
+		private System.Windows.Forms.MenuItem fileMenuItem;
+		private System.Windows.Forms.MenuItem openMenuItem;
+		private System.Windows.Forms.MenuItem saveAsMenuItem;
+		private System.Windows.Forms.MenuItem menuItem3;
+		private System.Windows.Forms.MenuItem closeMenuItem;
+		private System.Windows.Forms.OpenFileDialog openFileDialog1;
+		private System.Windows.Forms.SaveFileDialog saveFileDialog1;
 		private System.Windows.Forms.MenuItem regionsMenuItem;
 		private System.Windows.Forms.MenuItem newCopyRegionMenuItem;
 		private System.Windows.Forms.MenuItem newChangeRegionMenuItem;
@@ -57,6 +64,13 @@ namespace WebTracker {
 			this.grabButton = new System.Windows.Forms.Button();
 			this.pageCanvas = new WebTracker.Canvas();
 			this.mainMenu1 = new System.Windows.Forms.MainMenu();
+			this.fileMenuItem = new System.Windows.Forms.MenuItem();
+			this.openMenuItem = new System.Windows.Forms.MenuItem();
+			this.saveAsMenuItem = new System.Windows.Forms.MenuItem();
+			this.menuItem3 = new System.Windows.Forms.MenuItem();
+			this.closeMenuItem = new System.Windows.Forms.MenuItem();
+			this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
+			this.saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
 			this.regionsMenuItem = new System.Windows.Forms.MenuItem();
 			this.newCopyRegionMenuItem = new System.Windows.Forms.MenuItem();
 			this.newChangeRegionMenuItem = new System.Windows.Forms.MenuItem();
@@ -86,12 +100,56 @@ namespace WebTracker {
 			// mainMenu1
 			// 
 			this.mainMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.fileMenuItem,
 																					  this.regionsMenuItem,
 																					  this.notificationMenuItem});
 			// 
+			// fileMenuItem
+			// 
+			this.fileMenuItem.Index = 0;
+			this.fileMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																						 this.openMenuItem,
+																						 this.saveAsMenuItem,
+																						 this.menuItem3,
+																						 this.closeMenuItem});
+			this.fileMenuItem.Text = "File";
+			// 
+			// openMenuItem
+			// 
+			this.openMenuItem.Index = 0;
+			this.openMenuItem.Text = "Open...";
+			this.openMenuItem.Click += new System.EventHandler(this.openMenuItem_Click);
+			// 
+			// saveAsMenuItem
+			// 
+			this.saveAsMenuItem.Enabled = false;
+			this.saveAsMenuItem.Index = 1;
+			this.saveAsMenuItem.Text = "Save As...";
+			this.saveAsMenuItem.Click += new System.EventHandler(this.saveAsMenuItem_Click);
+			// 
+			// menuItem3
+			// 
+			this.menuItem3.Index = 2;
+			this.menuItem3.Text = "-";
+			// 
+			// closeMenuItem
+			// 
+			this.closeMenuItem.Index = 3;
+			this.closeMenuItem.Text = "Close";
+			this.closeMenuItem.Click += new System.EventHandler(this.closeMenuItem_Click);
+			// 
+			// openFileDialog1
+			// 
+			this.openFileDialog1.Filter = "Web Tracker setups (*.xml)|*.xml|All files (*.*)|*.*";
+			// 
+			// saveFileDialog1
+			// 
+			this.saveFileDialog1.DefaultExt = "xml";
+			this.saveFileDialog1.Filter = "Web Tracker setups (*.xml)|*.xml|All files (*.*)|*.*";
+			// 
 			// regionsMenuItem
 			// 
-			this.regionsMenuItem.Index = 0;
+			this.regionsMenuItem.Index = 1;
 			this.regionsMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																							this.newCopyRegionMenuItem,
 																							this.newChangeRegionMenuItem,
@@ -169,7 +227,7 @@ namespace WebTracker {
 			// 
 			// notificationMenuItem
 			// 
-			this.notificationMenuItem.Index = 1;
+			this.notificationMenuItem.Index = 2;
 			this.notificationMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																								 this.fullPageThumbnailMenuItem,
 																								 this.previewMenuItem});
@@ -354,12 +412,59 @@ namespace WebTracker {
 			new Thread(new ThreadStart(this.update_Run)).Start();
 			progressForm.ShowDialog(this);
 			progressForm.Dispose();
+			ShowPage();
+			pageCanvas.Enabled = true;
+		}
+
+		/// <summary>
+		/// Shows the page image, on both canvases, and its title.
+		/// </summary>
+		private void ShowPage() {
 			pageCanvas.Image = notification.Image;
 			foreach (CopyRegion r in notification.CopyRegions)
 				r.ThumbnailCanvasShape.Image = notification.Image;
-			pageCanvas.Enabled = true;
-			previewMenuItem.Enabled = true;
+			previewMenuItem.Enabled = saveAsMenuItem.Enabled = true;
 			Text = notification.Title;
+		}
+
+		private void openMenuItem_Click(object sender, System.EventArgs e) {
+			if (openFileDialog1.ShowDialog(this) == DialogResult.OK) Open(openFileDialog1.FileName);
+		}
+
+		/// <summary>
+		/// Shows the whole setup from the file: its settings, its page and a shape for every region.
+		/// </summary>
+		private void Open(string fileName) {
+			notification = WebPageNotification.Open(fileName);
+			pageCanvas.Shapes.Clear();
+			thumbnailCanvas.Shapes.Clear();
+			urlTextBox.Text = notification.Url;
+			fullPageThumbnailMenuItem.Checked = notification.ShowFullPageThumbnail;
+			pageCanvas.Image = notification.Image;
+			AddShapes(notification.LandmarkRegions);
+			AddShapes(notification.ChangeRegions);
+			AddShapes(notification.CopyRegions);
+			ShowPage();
+		}
+
+		/// <summary>
+		/// Adds from the back, so that index 0 ends up in front, as it was saved.
+		/// </summary>
+		private void AddShapes(RegionBase[] regions) {
+			for (int i = regions.Length - 1; i >= 0; i--) {
+				if (regions[i] is CopyRegion) AddThumbnailShape((CopyRegion)regions[i]);
+				Shape s = NewShape(pageCanvas, regions[i]);
+				s.Rectangle = regions[i].Source;
+				pageCanvas.Shapes.Add(s);
+			}
+		}
+
+		private void saveAsMenuItem_Click(object sender, System.EventArgs e) {
+			if (saveFileDialog1.ShowDialog(this) == DialogResult.OK) notification.SaveAs(saveFileDialog1.FileName);
+		}
+
+		private void closeMenuItem_Click(object sender, System.EventArgs e) {
+			Close();
 		}
 
 		private void update_Run() {
