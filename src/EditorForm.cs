@@ -11,6 +11,9 @@ namespace WebTracker {
 		private System.Windows.Forms.Label urlLabel;
 		private System.Windows.Forms.TextBox urlTextBox;
 		private System.Windows.Forms.Button grabButton;
+		private System.Windows.Forms.Label intervalLabel;
+		private System.Windows.Forms.NumericUpDown intervalUpDown;
+		private System.Windows.Forms.Timer updateTimer;
 		private WebTracker.Canvas pageCanvas;
 		private System.Windows.Forms.MainMenu mainMenu1;
 		private System.Windows.Forms.MenuItem fileMenuItem;
@@ -58,10 +61,14 @@ namespace WebTracker {
 
 		#region Windows Form Designer generated code
 		private void InitializeComponent() {
+			this.components = new System.ComponentModel.Container();
 			this.urlPanel = new System.Windows.Forms.Panel();
 			this.urlLabel = new System.Windows.Forms.Label();
 			this.urlTextBox = new System.Windows.Forms.TextBox();
 			this.grabButton = new System.Windows.Forms.Button();
+			this.intervalLabel = new System.Windows.Forms.Label();
+			this.intervalUpDown = new System.Windows.Forms.NumericUpDown();
+			this.updateTimer = new System.Windows.Forms.Timer(this.components);
 			this.pageCanvas = new WebTracker.Canvas();
 			this.mainMenu1 = new System.Windows.Forms.MainMenu();
 			this.fileMenuItem = new System.Windows.Forms.MenuItem();
@@ -93,6 +100,7 @@ namespace WebTracker {
 			this.thresholdLabel = new System.Windows.Forms.Label();
 			this.thresholdUpDown = new System.Windows.Forms.NumericUpDown();
 			((System.ComponentModel.ISupportInitialize)(this.thresholdUpDown)).BeginInit();
+			((System.ComponentModel.ISupportInitialize)(this.intervalUpDown)).BeginInit();
 			this.urlPanel.SuspendLayout();
 			this.regionPanel.SuspendLayout();
 			this.SuspendLayout();
@@ -321,6 +329,8 @@ namespace WebTracker {
 			// urlPanel
 			// 
 			this.urlPanel.Controls.AddRange(new System.Windows.Forms.Control[] {
+																				   this.intervalUpDown,
+																				   this.intervalLabel,
 																				   this.grabButton,
 																				   this.urlTextBox,
 																				   this.urlLabel});
@@ -343,18 +353,45 @@ namespace WebTracker {
 				| System.Windows.Forms.AnchorStyles.Right)));
 			this.urlTextBox.Location = new System.Drawing.Point(40, 6);
 			this.urlTextBox.Name = "urlTextBox";
-			this.urlTextBox.Size = new System.Drawing.Size(672, 20);
+			this.urlTextBox.Size = new System.Drawing.Size(488, 20);
 			this.urlTextBox.TabIndex = 1;
 			this.urlTextBox.Text = "";
 			// 
 			// grabButton
 			// 
 			this.grabButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
-			this.grabButton.Location = new System.Drawing.Point(720, 4);
+			this.grabButton.Location = new System.Drawing.Point(536, 4);
 			this.grabButton.Name = "grabButton";
 			this.grabButton.TabIndex = 2;
 			this.grabButton.Text = "Grab";
 			this.grabButton.Click += new System.EventHandler(this.grabButton_Click);
+			// 
+			// intervalLabel
+			// 
+			this.intervalLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.intervalLabel.Location = new System.Drawing.Point(624, 8);
+			this.intervalLabel.Name = "intervalLabel";
+			this.intervalLabel.Size = new System.Drawing.Size(96, 16);
+			this.intervalLabel.TabIndex = 3;
+			this.intervalLabel.Text = "Update every (s):";
+			// 
+			// intervalUpDown
+			// 
+			this.intervalUpDown.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+			this.intervalUpDown.Location = new System.Drawing.Point(720, 6);
+			this.intervalUpDown.Maximum = new System.Decimal(new int[] {
+																		   86400,
+																		   0,
+																		   0,
+																		   0});
+			this.intervalUpDown.Name = "intervalUpDown";
+			this.intervalUpDown.Size = new System.Drawing.Size(72, 20);
+			this.intervalUpDown.TabIndex = 4;
+			this.intervalUpDown.ValueChanged += new System.EventHandler(this.intervalUpDown_ValueChanged);
+			// 
+			// updateTimer
+			// 
+			this.updateTimer.Tick += new System.EventHandler(this.updateTimer_Tick);
 			// 
 			// pageCanvas
 			// 
@@ -390,6 +427,7 @@ namespace WebTracker {
 			this.Name = "EditorForm";
 			this.Text = "Web Tracker";
 			((System.ComponentModel.ISupportInitialize)(this.thresholdUpDown)).EndInit();
+			((System.ComponentModel.ISupportInitialize)(this.intervalUpDown)).EndInit();
 			this.urlPanel.ResumeLayout(false);
 			this.regionPanel.ResumeLayout(false);
 			this.ResumeLayout(false);
@@ -407,6 +445,7 @@ namespace WebTracker {
 		/// disabled canvas draws grey until the new page is in.
 		/// </summary>
 		private void UpdateNotification() {
+			updateTimer.Stop();
 			pageCanvas.Enabled = false;
 			progressForm = new GenericProgressForm();
 			new Thread(new ThreadStart(this.update_Run)).Start();
@@ -414,15 +453,33 @@ namespace WebTracker {
 			progressForm.Dispose();
 			ShowPage();
 			pageCanvas.Enabled = true;
+			updateTimer.Enabled = notification.UpdateInterval > 0;
 		}
 
 		/// <summary>
-		/// Shows the page image, on both canvases, and its title.
+		/// Re-runs the Grab update and logs what moved and what changed.
+		/// </summary>
+		private void updateTimer_Tick(object sender, System.EventArgs e) {
+			UpdateNotification();
+			notification.Log();
+		}
+
+		private void intervalUpDown_ValueChanged(object sender, System.EventArgs e) {
+			notification.UpdateInterval = (int)intervalUpDown.Value;
+			if (notification.UpdateInterval > 0) updateTimer.Interval = notification.UpdateInterval * 1000;
+			updateTimer.Enabled = notification.UpdateInterval > 0;
+		}
+
+		/// <summary>
+		/// Shows the page image on both canvases, its title, and the shapes where their regions
+		/// stand now that landmarks may have moved them.
 		/// </summary>
 		private void ShowPage() {
 			pageCanvas.Image = notification.Image;
 			foreach (CopyRegion r in notification.CopyRegions)
 				r.ThumbnailCanvasShape.Image = notification.Image;
+			foreach (Shape s in pageCanvas.Shapes)
+				s.Rectangle = ((RegionBase)s.Tag).Source;
 			previewMenuItem.Enabled = saveAsMenuItem.Enabled = true;
 			Text = notification.Title;
 		}
@@ -439,6 +496,7 @@ namespace WebTracker {
 			pageCanvas.Shapes.Clear();
 			thumbnailCanvas.Shapes.Clear();
 			urlTextBox.Text = notification.Url;
+			intervalUpDown.Value = notification.UpdateInterval;
 			fullPageThumbnailMenuItem.Checked = notification.ShowFullPageThumbnail;
 			pageCanvas.Image = notification.Image;
 			AddShapes(notification.LandmarkRegions);
