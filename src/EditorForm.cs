@@ -55,6 +55,8 @@ namespace WebTracker {
 		protected override void Dispose( bool disposing ) {
 			if( disposing ) {
 				if(components != null) components.Dispose();
+				openFileDialog1.Dispose();
+				saveFileDialog1.Dispose();
 			}
 			base.Dispose( disposing );
 		}

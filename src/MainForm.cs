@@ -23,7 +23,8 @@ namespace WebTracker {
 			Application.EnableVisualStyles();
 			Application.DoEvents();
 			EditorForm mainForm = new EditorForm();
-			Application.Run (mainForm);
+			using (new MainForm())
+				Application.Run (mainForm);
 		}
 		
 		protected override void Dispose( bool disposing ) {
