@@ -66,9 +66,15 @@ namespace WebTracker.Tests
 		}
 
 		[Fact]
-		public void PhotoRoundTripsThroughEncodeAndDecode()
+		public void ImagesAndPhotosRoundTripThroughPng()
 		{
-			Photo p = WebPageNotification.GetPhoto(Page(40), new Rectangle(0, 0, 300, 200));
+			Bitmap page = Page(40);
+			string png = ((Collabrary.Buffer)UrlGrabber.ToPng(page)).Copy(BufferCopyPasteStyle.Binary, 0, 0) as string;
+			Bitmap back = (Bitmap)WebPageNotification.DecodeImage(png);
+			foreach(Point at in new Point[] { new Point(60, 45), new Point(90, 50), new Point(250, 150) })
+				Assert.Equal(page.GetPixel(at.X, at.Y).ToArgb(), back.GetPixel(at.X, at.Y).ToArgb());
+
+			Photo p = WebPageNotification.GetPhoto(page, new Rectangle(0, 0, 300, 200));
 			Photo q = WebPageNotification.DecodePhoto(WebPageNotification.EncodePhoto(p));
 			Assert.Equal(p.Width, q.Width);
 			Assert.Equal(p.Height, q.Height);
