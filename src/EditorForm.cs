@@ -458,6 +458,19 @@ namespace WebTracker {
 			updateTimer.Enabled = notification.UpdateInterval > 0;
 		}
 
+		private void update_Run() {
+			try {
+				notification.Update();
+			}
+			finally {
+				BeginInvoke(new EventHandler(this.update_Done));
+			}
+		}
+
+		private void update_Done(object sender, System.EventArgs e) {
+			progressForm.Close();
+		}
+
 		/// <summary>
 		/// Re-runs the Grab update and logs what moved and what changed.
 		/// </summary>
@@ -500,6 +513,7 @@ namespace WebTracker {
 			urlTextBox.Text = notification.Url;
 			intervalUpDown.Value = notification.UpdateInterval;
 			fullPageThumbnailMenuItem.Checked = notification.ShowFullPageThumbnail;
+			// The new page comes first, so the canvas keeps the shapes inside it and not the old one.
 			pageCanvas.Image = notification.Image;
 			AddShapes(notification.LandmarkRegions);
 			AddShapes(notification.ChangeRegions);
@@ -508,7 +522,8 @@ namespace WebTracker {
 		}
 
 		/// <summary>
-		/// Adds from the back, so that index 0 ends up in front, as it was saved.
+		/// Adds from the back, so that index 0 ends up in front, as it was saved. A copy region's
+		/// thumbnail shape comes first, since the page shape's bounds reach it.
 		/// </summary>
 		private void AddShapes(RegionBase[] regions) {
 			for (int i = regions.Length - 1; i >= 0; i--) {
@@ -525,19 +540,6 @@ namespace WebTracker {
 
 		private void closeMenuItem_Click(object sender, System.EventArgs e) {
 			Close();
-		}
-
-		private void update_Run() {
-			try {
-				notification.Update();
-			}
-			finally {
-				BeginInvoke(new EventHandler(this.update_Done));
-			}
-		}
-
-		private void update_Done(object sender, System.EventArgs e) {
-			progressForm.Close();
 		}
 
 		/// <summary>
