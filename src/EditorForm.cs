@@ -55,8 +55,6 @@ namespace WebTracker {
 		protected override void Dispose( bool disposing ) {
 			if( disposing ) {
 				if(components != null) components.Dispose();
-				openFileDialog1.Dispose();
-				saveFileDialog1.Dispose();
 			}
 			base.Dispose( disposing );
 		}

@@ -30,6 +30,7 @@ namespace WebTracker {
 		protected override void Dispose( bool disposing ) {
 			if( disposing ) {
 				if (components != null) components.Dispose();
+				notifyIcon1.Dispose();
 			}
 			base.Dispose( disposing );
 		}
