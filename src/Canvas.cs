@@ -476,7 +476,7 @@ namespace WebTracker
 
 			if( updated )
 			{
-				if( noShapesHit )
+				if( noShapesHit && someonesDragging )
 				{
 					foreach( Shape s in shapes )
 					{
@@ -630,7 +630,7 @@ namespace WebTracker
 						{
 							// A right click adds to the selection without clearing other shapes.
 							s.Selected = true;
-							if( ContextMenu != null ) ContextMenu.Show( this, mouseUpPoint );
+							if( ContextMenu != null ) ContextMenu.Show( this, new Point( e.X, e.Y ) );
 						}
 
 						noShapesHit = false;
@@ -669,22 +669,6 @@ namespace WebTracker
 						// offset.
 						srcClippingRect.Offset( -AutoScrollPosition.X, -AutoScrollPosition.Y );
 
-						// Draw border, if we have an image.
-						if( image != null )
-						{
-							using( Pen p = new Pen( Color.DarkGray, 4 ) )
-							{
-								// Draw the two lines to display the border around the image.
-								e.Graphics.DrawLines( p,
-									new Point[] 
-									{
-										new Point( image.Width + 4, 0 ), 
-										new Point( image.Width + 4, image.Height + 4 ),
-										new Point( 4, image.Height + 4 )
-									} );
-							}
-						}
-
 						// Draw (possibly) stretched image, if we have one.
 						if( Enabled )
 						{
@@ -715,6 +699,22 @@ namespace WebTracker
 
 					// Adjust drawing to correct for scrolling.
 					e.Graphics.TranslateTransform( AutoScrollPosition.X, AutoScrollPosition.Y );
+
+					// Draw border, if we have an image.
+					if( image != null )
+					{
+						using( Pen p = new Pen( Color.DarkGray, 4 ) )
+						{
+							// Draw the two lines to display the border around the image.
+							e.Graphics.DrawLines( p,
+								new Point[] 
+								{
+									new Point( image.Width + 4, 0 ), 
+									new Point( image.Width + 4, image.Height + 4 ),
+									new Point( 4, image.Height + 4 )
+								} );
+						}
+					}
 
 					// Drawn last to first, so shape 0 ends up on top, which matches the hit tests
 					// that stop at the first shape in collection order.

@@ -528,10 +528,12 @@ namespace WebTracker {
 
 
 			if (selected) {
-				using (Pen p = new Pen (new HatchBrush (borderStyle, drawEnabled ? foreColor : UrlGrabber.ToGray (foreColor), 
-						Color.Transparent), borderThickness)) {
+				using (Brush hb = new HatchBrush (borderStyle, drawEnabled ? foreColor : UrlGrabber.ToGray (foreColor), 
+						Color.Transparent)) {
+					using (Pen p = new Pen (hb, borderThickness)) {
 			
-					g.DrawRectangle (p, BorderStrokeRectangle);
+						g.DrawRectangle (p, BorderStrokeRectangle);
+					}
 				}
 
 				if (HandlesVisible) {

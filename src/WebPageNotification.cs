@@ -455,7 +455,7 @@ namespace WebTracker
 			// The corner is clamped inside the bitmap and the far edge is kept at least one pixel
 			// past it, so the lock rectangle is never empty or outside the image.
 			Point ul = new Point(Math.Max(0,Math.Min(bitmap.Width-2,r.Left)),Math.Max(0,Math.Min(bitmap.Height-2,r.Top)));
-			r = Rectangle.FromLTRB(ul.X,ul.Y,Math.Max(ul.X+1,Math.Min(bitmap.Width-1,r.Right)),Math.Max(ul.Y+1,Math.Min(bitmap.Height-1,r.Bottom)));
+			r = Rectangle.FromLTRB(ul.X,ul.Y,Math.Max(ul.X+1,Math.Min(bitmap.Width,r.Right)),Math.Max(ul.Y+1,Math.Min(bitmap.Height,r.Bottom)));
 			Photo p = new PhotoClass();
 			BitmapData d = bitmap.LockBits(r,ImageLockMode.ReadOnly,PixelFormat.Format24bppRgb);
 			IntPtr dp = IntPtr.Zero;

@@ -43,8 +43,13 @@ namespace WebTracker.Tests
 		/// </summary>
 		public static void Mouse(Canvas canvas, string handler, int x, int y)
 		{
+			Mouse(canvas, handler, MouseButtons.Left, x, y);
+		}
+
+		public static void Mouse(Canvas canvas, string handler, MouseButtons button, int x, int y)
+		{
 			typeof(Canvas).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
-				.Invoke(canvas, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+				.Invoke(canvas, new object[] { new MouseEventArgs(button, 1, x, y, 0) });
 		}
 
 		public static void Drag(Canvas canvas, Point from, Point to)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -50,6 +51,38 @@ namespace WebTracker.Tests
 				Assert.Equal(new RegionBase[] { a, c }, notification.ChangeRegions);
 				Assert.Equal(2, canvas.Shapes.Count);
 				Assert.Same(c, canvas.Shapes[1].Tag);
+			}
+		}
+
+		[Fact]
+		public void RightClickOnAScrolledCanvasShowsTheMenuAtThePointer()
+		{
+			using(EditorForm editor = new EditorForm())
+			{
+				editor.Show();
+				Helpers.Grab(editor, "");
+				Canvas canvas = Helpers.Field<Canvas>(editor, "pageCanvas");
+				Helpers.Draw(editor, "newChangeRegionMenuItem", new Rectangle(120, 70, 50, 40));
+				canvas.AutoScrollPosition = new Point(100, 50);
+				Point at = new Point(130 + canvas.AutoScrollPosition.X, 80 + canvas.AutoScrollPosition.Y);
+				Assert.NotEqual(new Point(130, 80), at);
+
+				// Show turns the point to the screen just after Popup, and its window is up by the
+				// time a call posted from Popup runs; Mono keeps it in the menu's internal field Wnd.
+				Point expected = Point.Empty, shown = Point.Empty;
+				canvas.ContextMenu.Popup += delegate
+				{
+					expected = canvas.PointToScreen(at);
+					canvas.BeginInvoke((MethodInvoker)delegate
+					{
+						Control menu = (Control)typeof(Menu).GetField("Wnd", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(canvas.ContextMenu);
+						shown = menu.Location;
+						menu.Hide();
+					});
+				};
+				Helpers.Mouse(canvas, "OnMouseDown", MouseButtons.Right, at.X, at.Y);
+				Helpers.Mouse(canvas, "OnMouseUp", MouseButtons.Right, at.X, at.Y);
+				Assert.Equal(expected, shown);
 			}
 		}
 
