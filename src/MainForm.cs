@@ -7,9 +7,9 @@ using System.Windows.Forms;
 namespace WebTracker {
 	public class MainForm : System.Windows.Forms.Form {
 		private System.Windows.Forms.ContextMenu contextMenu1;
-		private System.Windows.Forms.MenuItem menuItem2;
+		private System.Windows.Forms.MenuItem windowsMenuItem;
 		private System.Windows.Forms.MenuItem menuItem4;
-		private System.Windows.Forms.MenuItem menuItem5;
+		private System.Windows.Forms.MenuItem quitMenuItem;
 		private System.Windows.Forms.NotifyIcon notifyIcon1;
 		private System.Windows.Forms.MenuItem newWindowMenuItem;
 		private System.ComponentModel.IContainer components;
@@ -40,25 +40,25 @@ namespace WebTracker {
 			this.components = new System.ComponentModel.Container();
 			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(MainForm));
 			this.contextMenu1 = new System.Windows.Forms.ContextMenu();
-			this.menuItem2 = new System.Windows.Forms.MenuItem();
+			this.windowsMenuItem = new System.Windows.Forms.MenuItem();
 			this.newWindowMenuItem = new System.Windows.Forms.MenuItem();
 			this.menuItem4 = new System.Windows.Forms.MenuItem();
-			this.menuItem5 = new System.Windows.Forms.MenuItem();
+			this.quitMenuItem = new System.Windows.Forms.MenuItem();
 			this.notifyIcon1 = new System.Windows.Forms.NotifyIcon(this.components);
 			// 
 			// contextMenu1
 			// 
 			this.contextMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																						 this.menuItem2,
+																						 this.windowsMenuItem,
 																						 this.menuItem4,
-																						 this.menuItem5});
+																						 this.quitMenuItem});
 			// 
-			// menuItem2
+			// windowsMenuItem
 			// 
-			this.menuItem2.Index = 0;
-			this.menuItem2.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.windowsMenuItem.Index = 0;
+			this.windowsMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					  this.newWindowMenuItem});
-			this.menuItem2.Text = "Windows";
+			this.windowsMenuItem.Text = "Windows";
 			// 
 			// newWindowMenuItem
 			// 
@@ -71,11 +71,11 @@ namespace WebTracker {
 			this.menuItem4.Index = 1;
 			this.menuItem4.Text = "-";
 			// 
-			// menuItem5
+			// quitMenuItem
 			// 
-			this.menuItem5.Index = 2;
-			this.menuItem5.Text = "Quit";
-			this.menuItem5.Click += new System.EventHandler(this.menuItem5_Click);
+			this.quitMenuItem.Index = 2;
+			this.quitMenuItem.Text = "Quit";
+			this.quitMenuItem.Click += new System.EventHandler(this.quitMenuItem_Click);
 			// 
 			// notifyIcon1
 			// 
@@ -103,7 +103,7 @@ namespace WebTracker {
 		f.Show();
 	}
 		
-	private void menuItem5_Click(object sender, System.EventArgs e) {
+	private void quitMenuItem_Click(object sender, System.EventArgs e) {
 		// Each Close raises Closed, and f_Closed removes that form from childForms. Swapping in a
 		// fresh list first means the loop never enumerates a list that is being changed.
 		ArrayList a = childForms;

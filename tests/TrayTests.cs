@@ -15,7 +15,7 @@ namespace WebTracker.Tests
 				Helpers.Field<MenuItem>(tray, "newWindowMenuItem").PerformClick();
 				EditorForm editor = (EditorForm)Assert.Single(Helpers.Field<ArrayList>(tray, "childForms"));
 				Assert.True(editor.Visible);
-				Helpers.Field<MenuItem>(tray, "menuItem5").PerformClick();
+				Helpers.Field<MenuItem>(tray, "quitMenuItem").PerformClick();
 				Assert.True(editor.IsDisposed);
 				Assert.Empty(Helpers.Field<ArrayList>(tray, "childForms"));
 			}
