@@ -655,10 +655,9 @@ namespace WebTracker {
 		/// </summary>
 		public static Size DragSize { 
 			get { 
-				Size result = new Size (
+				return new Size (
 					GetSystemMetrics (68), // SM_CXDRAG
 					GetSystemMetrics (69)); // SM_CYDRAG
-				return result; 
 			}
 		}
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Windows.Forms;
 
 namespace WebTracker
 {
@@ -84,7 +83,7 @@ namespace WebTracker
 			// Copy first so the notices follow one redraw of the emptied list.
 			ArrayList ar = InnerList.Clone() as ArrayList;
 			InnerList.Clear();
-			((Control)canvas).Refresh();
+			canvas.Refresh();
 
 			foreach (Shape a in ar) {
 				a.canvas = null;

@@ -67,7 +67,7 @@ namespace WebTracker
 				finally
 				{
 					if(t != null)
-						((IDisposable)t).Dispose();
+						t.Dispose();
 				}
 				BitmapData d = b.LockBits(new Rectangle(0,0,b.Width,b.Height),ImageLockMode.ReadWrite,PixelFormat.Format32bppArgb);
 				try

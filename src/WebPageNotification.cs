@@ -509,7 +509,7 @@ namespace WebTracker
 				// The canvas covers all destination rectangles plus a 2-pixel margin, and the
 				// offset moves the smallest left and top to 0.
 				Size s = new Size(2+right-left,2+bottom-top);
-				Point o = new Point(0-left,0-top);
+				Point o = new Point(-left,-top);
 				Bitmap b = new Bitmap(s.Width, s.Height,PixelFormat.Format32bppArgb);
 				Graphics g = Graphics.FromImage(b);
 				try
@@ -586,7 +586,7 @@ namespace WebTracker
 			{
 				// The clipped height is at most 1.29411765 times the width; the width is then
 				// scaled to 400, e.g. 1000 by 3000 is cut to 1295 and shown at 400 by 518.
-				int height = Math.Min(this.Image.Height,(int)Math.Ceiling((double)this.Image.Width * 1.29411765));
+				int height = Math.Min(this.Image.Height,(int)Math.Ceiling(this.Image.Width * 1.29411765));
 				int newHeight = (int)Math.Ceiling((double)(height * 400)/this.Image.Width);
 				Bitmap destinationBitmap = new Bitmap(400,newHeight,PixelFormat.Format32bppArgb);
 				using(Graphics g = Graphics.FromImage(destinationBitmap))
