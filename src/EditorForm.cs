@@ -803,12 +803,12 @@ namespace WebTracker {
 			
 			// Leaves a 40 px margin around the image, plus 23 px for the button and a 20 px bottom
 			// margin. A 200x100 image gives a 280x223 client area.
-			Size total = new Size (image.Width + 80, image.Height + 80 + 23 + 20);
+			Size total = new Size (image.Width + 80, image.Height + 80 + button1.Height + 20);
 			this.ClientSize = total;
 			pictureBox1.Location= new Point (40, 40);
 			// Centres the button horizontally and keeps it 20 px above the bottom edge. In the
 			// 280x223 example it sits at y = 180.
-			button1.Location = new Point ((total.Width - button1.Width) / 2, total.Height - 20 - 23);
+			button1.Location = new Point ((total.Width - button1.Width) / 2, total.Height - 20 - button1.Height);
 		}
 
 		/// <summary>
